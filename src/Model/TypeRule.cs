@@ -1,0 +1,4 @@
+namespace ValnoLin.Model
+{
+    enum TypeRule { Billing, Information, Birthday }
+}

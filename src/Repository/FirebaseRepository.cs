@@ -1,0 +1,154 @@
+using Google.Cloud.Firestore;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace ValnoLin.Repository
+{
+    public class FirebaseRepository
+    {
+        static Stream stream;
+        private string credential;
+
+        public FirebaseRepository()
+        {
+            // The credential JSON is embedded as a manifest resource; a missing resource leaves
+            // the stream null and fails later when it is read.
+            stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ValnoLin.7edch-171a3b1359.json");
+        }
+       
+
+        /// <summary>
+        /// Temporary credential file under the Windows folder; it is deleted in both the catch and
+        /// the finally of AddDataAsync.
+        /// </summary>
+        private static string path = Environment.GetEnvironmentVariable("windir") + "\\TEMP\\346326153361.json";
+         private static string projectId = "your-firebase-project-id";
+        
+
+        /// <summary>
+        /// Writes one notification document under {phone}/{cnpj digits}/notifications with a
+        /// generated id. If the phone does not normalize to 14 characters, nothing is written.
+        /// </summary>
+        public async Task AddDataAsync(string phoneNumber, string cnpj, Dictionary<string, object> data)
+        {
+
+            try
+            {
+                // Disposing the reader also disposes the shared static stream, so a second call on
+                // any instance reads a disposed stream and fails.
+                using (StreamReader streamReader = new StreamReader(stream))
+                {
+                    credential = streamReader.ReadToEnd();
+                }
+
+                using (FileStream fs = File.Create(path))
+                {
+                    // UTF8Encoding(true) does not write a byte order mark through GetBytes; only
+                    // the credential text is written.
+                    byte[] info = new UTF8Encoding(true).GetBytes(credential);
+                    fs.Write(info, 0, info.Length);
+                }
+
+                var number = SetPhoneNumber(phoneNumber);
+                if(number != null)
+                {
+                    // Firestore reads the credential path from this variable when the client is
+                    // created, so it has to be set before FirestoreDb.Create.
+                    Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", path);
+                    await FirestoreDb.Create(projectId)
+                        .Collection(number)
+                        .Document(cnpj.Replace(".", "").Replace("-", "").Replace("/", ""))
+                        .Collection("notifications")
+                        .Document()
+                        .SetAsync(data);
+                }
+               
+              
+            }
+            catch(Exception ex)
+            {
+                File.Delete(path);
+                throw ex;
+            }
+        
+            finally
+            {
+                File.Delete(path);     
+            }
+
+          
+            
+        } 
+
+        /// <summary>
+        /// Normalizes to "+55" plus 11 digits, or returns null. Example: "(11) 9876-5432" becomes
+        /// "1198765432", then "11998765432", then "+5511998765432".
+        /// </summary>
+        private string SetPhoneNumber(string phoneNumber)
+        {
+            string phoneResult = phoneNumber.Trim();
+            phoneResult = phoneResult
+                .Replace("(", "")
+                .Replace(")", "")
+                .Replace("-", "")
+                .Replace(".", "")
+                .Replace(" ", "")
+                .Replace(" ", "")
+                .Replace(" ", "")
+                .Replace(" ", "")
+                .Replace("+", "");
+
+
+            // A leading trunk zero is dropped, e.g. "011..." becomes "11...".
+            if (phoneResult.StartsWith("0"))
+            {
+                phoneResult = phoneResult.Substring(1);
+            }
+
+            // Nine digits or fewer cannot carry an area code plus a subscriber number.
+            if (phoneResult.Length <= 9)
+            {
+                return null;
+            }
+
+            // Checking "5555" keeps area code 55 numbers from being taken as already having the
+            // country prefix.
+            if (phoneResult.StartsWith("55") && !phoneResult.StartsWith("5555"))
+            {
+                if (phoneResult.Length == 12)
+                {
+                    // 55 + area code + 8 digits: the mobile 9 goes after the 2-digit area code, at
+                    // index 4.
+                    phoneResult = phoneResult.Insert(4, "9");
+                }
+            }
+            else
+            {
+
+                if (phoneResult.Length == 10)
+                {
+                    phoneResult = phoneResult.Insert(2, "9");
+                }
+
+                // The local number gets the country code here, so a 10-digit input with the 9
+                // inserted ends up as 14 characters.
+                phoneResult = phoneResult.Insert(0, "+55");
+            }
+            Console.WriteLine(phoneResult);
+            // Only 55 + 2-digit area code + 9-digit mobile with "+" passes; anything else returns
+            // null.
+            if (phoneResult.Length == 14)
+            {
+                return phoneResult;
+            }
+
+            return null;
+
+        }
+
+    }
+}
