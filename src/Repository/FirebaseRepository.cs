@@ -125,6 +125,8 @@ namespace ValnoLin.Repository
                     // index 4.
                     phoneResult = phoneResult.Insert(4, "9");
                 }
+
+                phoneResult = phoneResult.Insert(0, "+");
             }
             else
             {

@@ -160,6 +160,7 @@ namespace ValnoLin.Repository
                         if (fb_reader[6] != DBNull.Value)
                         {
                             rule.intervalDay = Convert.ToInt32(fb_reader[6]);
+                            rule.withInterval = rule.intervalDay > 0;
                         }
 
                         // Hour send

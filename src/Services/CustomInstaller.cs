@@ -2,12 +2,19 @@ using System;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.Diagnostics;
+using System.ServiceProcess;
 
 namespace ValnoLin.Services
 {
     [RunInstaller(true)]
     public class CustomInstaller : Installer
     {
+        public CustomInstaller()
+        {
+            Installers.Add(new ServiceProcessInstaller { Account = ServiceAccount.LocalSystem });
+            Installers.Add(new ServiceInstaller { ServiceName = "ValnoLin" });
+        }
+
         public override void Install(System.Collections.IDictionary stateSaver)
         {
             // Runs the base installers first, so the message is echoed only if registration did
