@@ -34,7 +34,7 @@ for db in valnolin valnolin-test; do
 done
 
 if ! listening 5080; then
-    nohup python3 stubs/servers.py "$PWD/run" 5080 5081 "$(sed -n 's/^KeyFcm=//p' src/config.env)" >/dev/null 2>&1 &
+    nohup python3 stubs/servers.py /var/lib/valnolin 5080 5081 "$(sed -n 's/^KeyFcm=//p' src/config.env)" >/dev/null 2>&1 &
     wait_for 5080
 fi
 

@@ -111,7 +111,7 @@ namespace ValnoLin.Tests
         /// </summary>
         public static List<JObject> Sent(string outbox, Action action)
         {
-            string path = Path.Combine(Root, "run", outbox);
+            string path = Path.Combine("/var/lib/valnolin", outbox);
             int before = File.Exists(path) ? File.ReadAllLines(path).Length : 0;
             action();
             return File.Exists(path) ? File.ReadAllLines(path).Skip(before).Select(JObject.Parse).ToList() : new List<JObject>();
