@@ -54,16 +54,5 @@ namespace ValnoLin.Tests
             Assert.True(Useful.IsNonWorkingDay(new DateTime(DateTime.Now.Year, 11, 15), holidays));
             Assert.True(Useful.IsNonWorkingDay(workday.AddDays(6 - (int)workday.DayOfWeek), holidays));
         }
-
-        [Fact]
-        public void CanSend_WithAnIntervalWaitsMoreThanIntervalDays()
-        {
-            RulesBilling rule = new RulesBilling { withInterval = true, intervalDay = 3 };
-
-            Assert.False(new Client { hist_sendDate = DateTime.Today.AddDays(-3) }.CanSend(rule));
-            Assert.True(new Client { hist_sendDate = DateTime.Today.AddDays(-4) }.CanSend(rule));
-            Assert.True(new Client().CanSend(rule));
-            Assert.True(new Client { hist_sendDate = DateTime.Today }.CanSend(new RulesBilling()));
-        }
     }
 }

@@ -107,6 +107,24 @@ namespace ValnoLin.Tests
         }
 
         [Fact]
+        public void Billing_WithAnIntervalWaitsMoreThanIntervalDaysSinceTheLastSend()
+        {
+            BillingRule(1, 1, "Olá [NOME]", "DIAVENCIMENTO", "T");
+            TestEnv.Execute("UPDATE FREGRACOBRANCA SET INTERVALOENVIO = @p0", 3);
+            foreach (var client in new[] { new { code = "C3", days = 3 }, new { code = "C4", days = 4 } })
+            {
+                Client(client.code, "Dias" + client.days, "(11) 99876-543" + client.days);
+                Entry(client.days, client.code, today);
+                TestEnv.Insert("FCFOHISTENVIOMSG", "ID, CODEMPRESA, CODCFO, DATAHORA, TIPOENVIO, TIPOREGRA, IDREGRA, ERRO, ENVIADO",
+                    client.days, 1, client.code, today.AddDays(-client.days), "A", 1, 1, "F", "T");
+            }
+
+            var sent = TestEnv.Sent("wapp-outbox.jsonl", () => new ScheduleController().SendWhatsApp(0));
+
+            Assert.Equal("Olá Dias4", (string)sent.Single()["content"]);
+        }
+
+        [Fact]
         public void Billing_RuleMarkedForWorkingDaysIsSkippedOnAHolidayOfTheCompany()
         {
             TestEnv.Insert("GFERIADO", "CODEMPRESA, DIA, MES, ANO", 1, today.Day, today.Month, 0);
