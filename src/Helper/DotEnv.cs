@@ -22,9 +22,9 @@ namespace ValnoLin.Helper
 
             foreach (string line in File.ReadAllLines(envPath))
             {
-                // Lines that split into anything other than exactly two parts are ignored, so a
-                // value containing '=' is dropped.
-                string[] parts = line.Split(new[] { '=', '\x0001' });
+                // Only the first separator splits, so a value may contain '='; a line without one
+                // is ignored.
+                string[] parts = line.Split(new[] { '=', '\x0001' }, 2);
                 if (parts.Length == 2)
                     Environment.SetEnvironmentVariable(parts[0], parts[1]);
             }

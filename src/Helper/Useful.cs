@@ -191,7 +191,7 @@ namespace ValnoLin.Helper
             }
             foreach (DateTime holiday in holidays)
             {
-                if (date.Date == holiday.Date)
+                if (date.Month == holiday.Month && date.Day == holiday.Day)
                 {
                     return true;
                 }
@@ -217,7 +217,7 @@ namespace ValnoLin.Helper
 
         public static string ConvertDateTimeToFirebird(DateTime date)
         {
-            return String.Format("{0:MM/dd/yyyy hh:mm:ss}", date);
+            return String.Format("{0:MM/dd/yyyy HH:mm:ss}", date);
         }
     }
 }

@@ -213,11 +213,8 @@ namespace ValnoLin.Model
                 message = message.Replace("[DSOS]", status.descriptionStatusOs);
                 message = message.Replace("[NSERIE]", status.placa);
 
-                // [OBSOS] is left as literal text when there are no notes.
-                if(status.notesStatusOs != "")
-                {
-                    message = message.Replace("[OBSOS]", status.notesStatusOs);
-                }
+                // [OBSOS] is removed when there are no notes.
+                message = message.Replace("[OBSOS]", status.notesStatusOs);
 
                 message = message.Replace("[LN]", "\r\n");
             }
@@ -350,7 +347,7 @@ namespace ValnoLin.Model
                     }
 
 
-                    if (phoneResult.StartsWith("55") && !phoneResult.StartsWith("5555"))
+                    if (phoneResult.StartsWith("55") && phoneResult.Length > 11)
                     {
                         if (phoneResult.Length == 13)
                         {

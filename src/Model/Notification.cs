@@ -1,6 +1,7 @@
 using Google.Cloud.Firestore;
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Threading.Tasks;
 using ValnoLin.Rest;
 
@@ -34,7 +35,7 @@ namespace ValnoLin.Model
 
     /// <summary>
     /// Sends a push through FCMPushNotification and blocks on the result. Only multicast_id is
-    /// kept; a failure body is read and then discarded.
+    /// kept; a failure status throws with its body.
     /// </summary>
     public class Fcm
     {
@@ -90,6 +91,7 @@ namespace ValnoLin.Model
                 else
                 {
                     string error = response.Result.Content.ReadAsStringAsync().Result;
+                    throw new HttpRequestException(error);
                 }
 
 

@@ -10,7 +10,7 @@ namespace ValnoLin.Repository
 {
     public class FirebaseRepository
     {
-        static Stream stream;
+        private Stream stream;
         private string credential;
 
         public FirebaseRepository()
@@ -22,10 +22,10 @@ namespace ValnoLin.Repository
        
 
         /// <summary>
-        /// Temporary credential file under the Windows folder; it is deleted in both the catch and
-        /// the finally of AddDataAsync.
+        /// Temporary credential file, new for each call and readable by this user alone; it is
+        /// deleted in both the catch and the finally of AddDataAsync.
         /// </summary>
-        private static string path = Environment.GetEnvironmentVariable("windir") + "\\TEMP\\346326153361.json";
+        private string path;
          private static string projectId = "your-firebase-project-id";
         
 
@@ -35,14 +35,17 @@ namespace ValnoLin.Repository
         /// </summary>
         public async Task AddDataAsync(string phoneNumber, string cnpj, Dictionary<string, object> data)
         {
-
+            path = Path.GetTempFileName();
             try
             {
-                // Disposing the reader also disposes the shared static stream, so a second call on
-                // any instance reads a disposed stream and fails.
-                using (StreamReader streamReader = new StreamReader(stream))
+                // Disposing the reader also disposes the stream, so the credential is read once and
+                // kept for the next calls.
+                if (credential == null)
                 {
-                    credential = streamReader.ReadToEnd();
+                    using (StreamReader streamReader = new StreamReader(stream))
+                    {
+                        credential = streamReader.ReadToEnd();
+                    }
                 }
 
                 using (FileStream fs = File.Create(path))
@@ -115,9 +118,9 @@ namespace ValnoLin.Repository
                 return null;
             }
 
-            // Checking "5555" keeps area code 55 numbers from being taken as already having the
-            // country prefix.
-            if (phoneResult.StartsWith("55") && !phoneResult.StartsWith("5555"))
+            // Only 12 or 13 digits carry the country prefix, so an area code 55 number without it
+            // is not taken as having it.
+            if (phoneResult.StartsWith("55") && phoneResult.Length > 11)
             {
                 if (phoneResult.Length == 12)
                 {

@@ -516,7 +516,7 @@ namespace ValnoLin.Repository
                     FbCommand comm = new FbCommand(@"SELECT CF.CODCFO, CF.NOME, CF.NOMEFANTASIA, CF.FAX, CFH.DATAHORA, CFH.ERRO, CFH.TIPOREGRA, GF.NOMEFANTASIA, GF.NOME
                             FROM FCFO CF
                             LEFT JOIN GEMPRESA GE ON GE.CODEMPRESA = CF.CODEMPRESA
-                            LEFT JOIN GFILIAL GF ON GF.CODFILIAL = CF.CODFILIAL
+                            LEFT JOIN GFILIAL GF ON GF.CODFILIAL = CF.CODFILIAL AND GF.CODEMPRESA = CF.CODEMPRESA
                             LEFT JOIN FCFOHISTENVIOMSG CFH ON
                                 CF.CODCFO =  CFH.CODCFO AND
                                 CF.CODEMPRESA = CFH.CODEMPRESA AND
@@ -812,12 +812,12 @@ namespace ValnoLin.Repository
                     string query = @"
                                     SELECT FIRST 25 L.IDLAN, GF.NOME, TD.DESCRICAO, L.CODCFO, CF.NOME, L.NUMERODOCUMENTO,
                                            L.PARCELA, L.NPARCELA, L.DATAVENCIMENTO, L.DATAEMISSAO, L.VALORORIGINAL,
-                                           (SELECT GP.PARVALOR AS PERCJUR FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_JUROS'),
-                                           (SELECT GP.PARVALOR AS PERCMUL FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_PERCMULTADEFAULT'),
+                                           (SELECT GP.PARVALOR AS PERCJUR FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_JUROS' AND GP.CODEMPRESA = L.CODEMPRESA),
+                                           (SELECT GP.PARVALOR AS PERCMUL FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_PERCMULTADEFAULT' AND GP.CODEMPRESA = L.CODEMPRESA),
                                            L.TIPOJUROSDIA, CF.FAX, CF.EMAIL, L.BOL_NUMERO,
                                            L.CODBARRABOLETO, L.DESCONTODIA, GF.NOMEFANTASIA, CF.NOMEFANTASIA,
-                                           (SELECT GP.PARVALOR AS CARJUR FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_DIASCARENCIAJUROS'),
-                                           (SELECT GP.PARVALOR AS CARMUL FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_CARENCIAMULTA'),
+                                           (SELECT GP.PARVALOR AS CARJUR FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_DIASCARENCIAJUROS' AND GP.CODEMPRESA = L.CODEMPRESA),
+                                           (SELECT GP.PARVALOR AS CARMUL FROM GPARAMETROS GP WHERE GP.PARAMETRO = 'F_CARENCIAMULTA' AND GP.CODEMPRESA = L.CODEMPRESA),
                                            CFH.DATAHORA, CFH.ERRO, CFH.TIPOREGRA
                                     FROM FLAN L
                                         LEFT JOIN GFILIAL GF ON (L.CODFILIAL = GF.CODFILIAL AND L.CODEMPRESA = GF.CODEMPRESA)

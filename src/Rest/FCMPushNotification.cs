@@ -25,9 +25,11 @@ namespace ValnoLin.Rest
                 notification = new { title, body }
             }), Encoding.UTF8, "application/json");
 
-            HttpClient client = new HttpClient();
-            client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "key=" + DotEnv.Read("KeyFcm"));
-            return await client.PostAsync(DotEnv.Read("ServerFcm"), content);
+            using (HttpClient client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "key=" + DotEnv.Read("KeyFcm"));
+                return await client.PostAsync(DotEnv.Read("ServerFcm"), content);
+            }
         }
     }
 }

@@ -41,7 +41,10 @@ namespace ValnoLin.Rest
             // gets no slash normalisation.
             if (endPoint == "https://redirect.gateway.example/redirect")
             {
-                return await ApiService(token).PostAsync($"{endPoint}/api/V1/sendmessage", content);
+                using (HttpClient client = ApiService(token))
+                {
+                    return await client.PostAsync($"{endPoint}/api/V1/sendmessage", content);
+                }
             }
 
             string server = endPoint;
@@ -49,7 +52,10 @@ namespace ValnoLin.Rest
             {
                 server += "/";
             }
-            return await ApiService(token).PostAsync($"{server}sendmessage", content);
+            using (HttpClient client = ApiService(token))
+            {
+                return await client.PostAsync($"{server}sendmessage", content);
+            }
         }
 
         public static async Task<HttpResponseMessage> SendStatusServiceAsync(string token)
@@ -57,7 +63,10 @@ namespace ValnoLin.Rest
             // Must stay matched to the same literal in SendMessageServiceAsync.
             if (endPoint == "https://redirect.gateway.example/redirect")
             {
-                return await ApiService(token).GetAsync($"{endPoint}/api/V2/status");
+                using (HttpClient client = ApiService(token))
+                {
+                    return await client.GetAsync($"{endPoint}/api/V2/status");
+                }
             }
 
             string server = endPoint;
@@ -65,7 +74,10 @@ namespace ValnoLin.Rest
             {
                 server += "/";
             }
-            return await ApiService(token).GetAsync($"{server}status");
+            using (HttpClient client = ApiService(token))
+            {
+                return await client.GetAsync($"{server}status");
+            }
         }
 
         /// <summary>

@@ -24,21 +24,26 @@ namespace ValnoLin.Tests
         [Theory]
         [InlineData("(11) 9876-5432", "+5511998765432")]
         [InlineData("+55 11 99876-5432", "+5511998765432")]
+        [InlineData("(55) 99123-4567", "+5555991234567")]
         [InlineData("9876-5432", null)]
-        public void AddDataAsync_StoresTheNotificationUnderTheNormalizedPhoneAndCnpj(string phone, string collection)
+        public void AddDataAsync_StoresEachNotificationUnderTheNormalizedPhoneAndCnpj(string phone, string collection)
         {
             string root = Path.Combine(TestEnv.Folder, "firestore", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("FirestoreFolder", root);
             DateTime date = new DateTime(2026, 12, 14, 10, 30, 0);
 
-            new FirebaseRepository().AddDataAsync(phone, "12.345.678/0001-90", new Notification("Cobrança", "Sua fatura vence hoje", date).ToFirebase()).Wait();
+            FirebaseRepository repository = new FirebaseRepository();
+            repository.AddDataAsync(phone, "12.345.678/0001-90", new Notification("Cobrança", "Sua fatura vence hoje", date).ToFirebase()).Wait();
+            repository.AddDataAsync(phone, "12.345.678/0001-90", new Notification("Cobrança", "Sua fatura vence hoje", date).ToFirebase()).Wait();
 
             if (collection == null)
             {
                 Assert.False(Directory.Exists(root));
                 return;
             }
-            JObject document = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(root, collection, "12345678000190", "notifications")).Single()));
+            string[] documents = Directory.GetFiles(Path.Combine(root, collection, "12345678000190", "notifications"));
+            Assert.Equal(2, documents.Length);
+            JObject document = JObject.Parse(File.ReadAllText(documents[0]));
             Assert.Equal("Cobrança", (string)document["title"]);
             Assert.Equal("Sua fatura vence hoje", (string)document["message"]);
             Assert.True((bool)document["unRead"]);

@@ -13,6 +13,7 @@ namespace ValnoLin.Tests
         [InlineData("+55 (11) 99876-5432", "551198765432")]
         [InlineData("011 9876-5432", "551198765432")]
         [InlineData("(55) 5512-3456", "555555123456")]
+        [InlineData("(55) 99123-4567", "555591234567")]
         public void SetPhoneNumber_GivesCountryAreaAndEightDigits(string phone, string expected)
         {
             Wapp wapp = new Wapp();

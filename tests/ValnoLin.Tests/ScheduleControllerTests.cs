@@ -48,6 +48,7 @@ namespace ValnoLin.Tests
         public void Billing_SendsOneMessagePerClientWithItsEntriesAndRecordsEachAttempt()
         {
             TestEnv.Insert("GPARAMETROS", "CODEMPRESA, PARAMETRO, PARVALOR", 1, "F_JUROS", "2");
+            TestEnv.Insert("GPARAMETROS", "CODEMPRESA, PARAMETRO, PARVALOR", 2, "F_JUROS", "5");
             BillingRule(1, 1, "Olá [NOME], a [RFIL] lembra: juros de [PJUR]% ao mês.", "DIAVENCIMENTO", "T", sendTickets: "T");
             Client("C1", "Ana", "(11) 99876-5432");
             Client("C2", "Bruno", "123");
@@ -141,6 +142,7 @@ namespace ValnoLin.Tests
             TestEnv.Insert("FMENSAGENS", "CODEMPRESA, IDMSG, MENSAGEM", 1, 5, "Parabéns, [NOME]! [LN]Equipe [NFIL]");
             TestEnv.Insert("FREGRACOBRANCA", "CODEMPRESA, IDREGRA, CODFILIAL, TIPOREGRA, IDMSG, IDSETOR, HORAENVIO, DIAANIVERSARIO, " +
                 "DIAANTESANIVERSARIO, INATIVO", 1, 5, 1, 3, 5, 1, TimeSpan.Zero, "T", 0, "F");
+            TestEnv.Insert("GFILIAL", "CODEMPRESA, CODFILIAL, NOME, NOMEFANTASIA", 2, 1, "Outra Ltda", "Outra Centro");
             Client("C1", "Carla", "+55 (21) 98888-7777", today.AddYears(-30));
             Client("C2", "Davi", "(21) 98888-6666", today.AddDays(1).AddYears(-30));
 

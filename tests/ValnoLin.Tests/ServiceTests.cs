@@ -55,7 +55,7 @@ namespace ValnoLin.Tests
         {
             Assert.Null(Start("StartTime=08:00", "EndTime=18:30", "TesteChave=valor", "Chave=com=igual", "linha sem igual"));
             Assert.Equal("valor", Environment.GetEnvironmentVariable("TesteChave"));
-            Assert.Null(Environment.GetEnvironmentVariable("Chave"));
+            Assert.Equal("com=igual", Environment.GetEnvironmentVariable("Chave"));
             Assert.Null(Environment.GetEnvironmentVariable("linha sem igual"));
 
             Environment.SetEnvironmentVariable("StartTime", null);
