@@ -16,12 +16,10 @@ namespace ValnoLin.Helper
             {
                 string cifrado = "";
 
-                byte[] secretkeyByte = { };
-                secretkeyByte = System.Text.Encoding.UTF8.GetBytes(secretkey);
-                byte[] publickeybyte = { };
-                publickeybyte = System.Text.Encoding.UTF8.GetBytes(publickey);
+                byte[] secretkeyByte = Encoding.UTF8.GetBytes(secretkey);
+                byte[] publickeybyte = Encoding.UTF8.GetBytes(publickey);
 
-                byte[] stringByte = System.Text.Encoding.UTF8.GetBytes(textToEncrypt);
+                byte[] stringByte = Encoding.UTF8.GetBytes(textToEncrypt);
                 using (DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider())
                 {
                     MemoryStream objMemoryStream = new MemoryStream();
@@ -42,13 +40,10 @@ namespace ValnoLin.Helper
             try
             {
                 string descifrado = "";
-                byte[] secretkeyByte = { };
-                secretkeyByte = System.Text.Encoding.UTF8.GetBytes(secretkey);
-                byte[] publickeyByte = { };
-                publickeyByte = System.Text.Encoding.UTF8.GetBytes(publickey);
+                byte[] secretkeyByte = Encoding.UTF8.GetBytes(secretkey);
+                byte[] publickeyByte = Encoding.UTF8.GetBytes(publickey);
                 MemoryStream objMemoryStream = null;
-                byte[] inputByteArray = new byte[textToDecrypt.Replace(" ", "+").Length];
-                inputByteArray = Convert.FromBase64String(textToDecrypt.Replace(" ", "+"));
+                byte[] inputByteArray = Convert.FromBase64String(textToDecrypt.Replace(" ", "+"));
                 using (DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider())
                 {
 

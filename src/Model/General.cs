@@ -65,7 +65,7 @@ namespace ValnoLin.Model
 
                 // .Result blocks on the content read inside an async method.
                 var response = responseApi.Content.ReadAsStringAsync().Result;
-                ResponseApi responseS = new ResponseApi();
+                ResponseApi responseS;
                 try
                 {
                     responseS = JsonConvert.DeserializeObject<ResponseApi>(response);
@@ -89,7 +89,7 @@ namespace ValnoLin.Model
                 }
                 else
                 {
-                    Useful.WriteStatusOsLog("Falha ao enviar whatsapp de alteracao de status o.s - " + answer.ToString(), database);
+                    Useful.WriteStatusOsLog("Falha ao enviar whatsapp de alteracao de status o.s - " + answer, database);
                 }
             }
             catch(Exception ex)
@@ -124,7 +124,7 @@ namespace ValnoLin.Model
                     phoneNumber, message, apikey);
                
                 var response = responseApi.Content.ReadAsStringAsync().Result;
-                ResponseApi responseS = new ResponseApi();
+                ResponseApi responseS;
                 try
                 {
                     responseS = JsonConvert.DeserializeObject<ResponseApi>(response);
@@ -147,7 +147,7 @@ namespace ValnoLin.Model
                 {
                     FirebirdRepository.fb_InsertMessageLog(clientCode, idTicket, phoneNumber, answer, "T", database, "F",
                         typeRule, companyCode, messageId, ruleId);
-                    Useful.WriteLog("Falha ao enviar whatsapp - " + clientCode + " - " + answer.ToString(), database);
+                    Useful.WriteLog("Falha ao enviar whatsapp - " + clientCode + " - " + answer, database);
                 }
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace ValnoLin.Model
             {
                 HttpResponseMessage responseApi = await WappRest.SendStatusServiceAsync(apikey);
                 var response = responseApi.Content.ReadAsStringAsync().Result;
-                ResponseApi responseS = new ResponseApi();
+                ResponseApi responseS;
                 try
                 {
                     responseS = JsonConvert.DeserializeObject<ResponseApi>(response);
@@ -281,11 +281,11 @@ namespace ValnoLin.Model
                 message = message.Replace("[NOME]", client.name);
                 message = message.Replace("[NFIL]", client.companyNameFantasy);
                 message = message.Replace("[RFIL]", client.companyName);
-                message = message.Replace("[PJUR]", client.interestFee.ToString());
-                message = message.Replace("[PMUL]", client.fineFee.ToString());
-                message = message.Replace("[PDES]", client.descFee.ToString());
-                message = message.Replace("[CARJ]", client.carJur.ToString());
-                message = message.Replace("[CARM]", client.carMul.ToString());
+                message = message.Replace("[PJUR]", client.interestFee);
+                message = message.Replace("[PMUL]", client.fineFee);
+                message = message.Replace("[PDES]", client.descFee);
+                message = message.Replace("[CARJ]", client.carJur);
+                message = message.Replace("[CARM]", client.carMul);
                 // [LN] is replaced last so that markers from placeholders and ticket lines also
                 // become CRLF.
                 message = message.Replace("[LN]", "\r\n");

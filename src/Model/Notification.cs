@@ -58,14 +58,13 @@ namespace ValnoLin.Model
             try
             {
                 FCMPushNotification fcmNotification = new FCMPushNotification();
-                Task<System.Net.Http.HttpResponseMessage> response = fcmNotification.SendNotificationAsync(Title,
+                Task<HttpResponseMessage> response = fcmNotification.SendNotificationAsync(Title,
                                                                                                     Body, key);
                 // Wait() blocks the calling thread, and any error arrives wrapped in an
                 // AggregateException.
                 response.Wait();
                 if (response.Result.IsSuccessStatusCode)
                 {
-                    string date_string = DateTime.Now.ToString();
                     Dictionary<string, object> stuff = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(response.Result.Content.ReadAsStringAsync().Result);
                     foreach (var x in stuff)
                     {
