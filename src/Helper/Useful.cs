@@ -151,7 +151,7 @@ namespace ValnoLin.Helper
                 return new List<string>();
             }
         }
-        public static void WriteDateTicketHoliday1(string message)
+        public static void WriteDateTicketHoliday(string message)
         {
             string path = Root.GetPath("dates.txt");
             if (File.Exists(path))
@@ -164,7 +164,7 @@ namespace ValnoLin.Helper
                 sw.Close();
             }
         }
-        public static string ReadDateTicketHoliday1()
+        public static string ReadDateTicketHoliday()
         {
             var result = "";
             string path = Root.GetPath("dates.txt");

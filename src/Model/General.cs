@@ -261,18 +261,18 @@ namespace ValnoLin.Model
             // below.
             if (rule.sendTickets)
             {
-                string bleachMessage1 = "[LN]";
-                string bleachMessage2 = "[LN][LN]" + "*_Enviado por ELRIVIO SISTEMAS_*" + "  ";
+                string ticketLines = "[LN]";
+                string footer = "[LN][LN]" + "*_Enviado por ELRIVIO SISTEMAS_*" + "  ";
 
                 for (var j = 0; j < client.tickets.Count; j++)
                 {
                     Ticket curTicket = client.tickets[j];
-                    bleachMessage1 += "[LN]" + "--------------------------------" + "[LN]" + "Documento: " + curTicket.documentNumber + "[LN]"
+                    ticketLines += "[LN]" + "--------------------------------" + "[LN]" + "Documento: " + curTicket.documentNumber + "[LN]"
                         + "Vencimento: " + curTicket.expirationDate.ToString("dd/MM/yyyy") + "[LN]"
                         + "Valor Original: " + curTicket.originalValue.ToString("C2", System.Globalization.CultureInfo.CurrentCulture);
                 }
 
-                message += bleachMessage1 + bleachMessage2;
+                message += ticketLines + footer;
             }
 
             try

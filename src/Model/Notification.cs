@@ -65,8 +65,8 @@ namespace ValnoLin.Model
                 response.Wait();
                 if (response.Result.IsSuccessStatusCode)
                 {
-                    Dictionary<string, object> stuff = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(response.Result.Content.ReadAsStringAsync().Result);
-                    foreach (var x in stuff)
+                    Dictionary<string, object> fields = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(response.Result.Content.ReadAsStringAsync().Result);
+                    foreach (var x in fields)
                     {
                         string key = x.Key;
 

@@ -460,7 +460,7 @@ namespace ValnoLin.Repository
 
                     FbCommand comm = new FbCommand(@" SELECT * FROM GSOLICITACAO GS WHERE GS.STATUS = 'A' AND GS.IDSOLICITA NOT IN (SELECT LOG.IDCONTEUDO FROM ZFCMLOG LOG WHERE LOG.TIPONOTIFICACAO = 1)", conn);
                     FbDataReader fb_reader = comm.ExecuteReader();
-                    List<Request> backupscoll = new List<Request>();
+                    List<Request> requestscoll = new List<Request>();
                     while (fb_reader.Read())
                     {
                         Request request = new Request();
@@ -484,9 +484,9 @@ namespace ValnoLin.Repository
                         }
                         request.text = fb_reader[10].ToString();
 
-                        backupscoll.Add(request);
+                        requestscoll.Add(request);
                     }
-                    return backupscoll;
+                    return requestscoll;
                 }
                 catch (FbException FbEx)
                 {
@@ -641,29 +641,29 @@ namespace ValnoLin.Repository
                         TCA.CODEMPRESA = " + companyCode + @" AND
                         ((CFH.ID IS NULL) OR (CFH.ENVIADO = 'F')) ", conn);
                     FbDataReader fb_reader = comm.ExecuteReader();
-                    List<ScheduleClinic> patientsColl = new List<ScheduleClinic>();
+                    List<ScheduleClinic> scheduleColl = new List<ScheduleClinic>();
                     while (fb_reader.Read())
                     {
-                        ScheduleClinic patients = new ScheduleClinic();
+                        ScheduleClinic schedule = new ScheduleClinic();
 
-                        patients.id = Convert.ToInt32(fb_reader[0]);
-                        patients.clientCode = fb_reader[1].ToString();
-                        patients.scheduledDate = Convert.ToDateTime(fb_reader[2]);
+                        schedule.id = Convert.ToInt32(fb_reader[0]);
+                        schedule.clientCode = fb_reader[1].ToString();
+                        schedule.scheduledDate = Convert.ToDateTime(fb_reader[2]);
                         // The appointment time is read from its string form, so it depends on that
                         // form being parseable by TimeSpan.Parse.
-                        patients.scheduledTime = TimeSpan.Parse(fb_reader[3].ToString());
-                        patients.clientName = fb_reader[4].ToString();
-                        patients.clientNameFantasy = fb_reader[5].ToString();
+                        schedule.scheduledTime = TimeSpan.Parse(fb_reader[3].ToString());
+                        schedule.clientName = fb_reader[4].ToString();
+                        schedule.clientNameFantasy = fb_reader[5].ToString();
                         if (fb_reader[6] != DBNull.Value)
                         {
-                            patients.phoneNumber = fb_reader[6].ToString();
+                            schedule.phoneNumber = fb_reader[6].ToString();
                         }
-                        patients.companyNameFantasy = fb_reader[7].ToString();
-                        patients.companyName = fb_reader[8].ToString();
+                        schedule.companyNameFantasy = fb_reader[7].ToString();
+                        schedule.companyName = fb_reader[8].ToString();
 
-                        patientsColl.Add(patients);
+                        scheduleColl.Add(schedule);
                     }
-                    return patientsColl;
+                    return scheduleColl;
                 }
                 catch (FbException FbEx)
                 {
@@ -872,90 +872,90 @@ namespace ValnoLin.Repository
                     List<Ticket> ticketsColl = new List<Ticket>();
                     while (fb_reader.Read())
                     {
-                        Ticket tickets = new Ticket();
+                        Ticket ticket = new Ticket();
 
-                        tickets.id = Convert.ToInt32(fb_reader[0]);
-                        tickets.companyName = fb_reader[1].ToString();
-                        tickets.documentType = fb_reader[2].ToString();
-                        tickets.clientCode = fb_reader[3].ToString();
-                        tickets.clientName = fb_reader[4].ToString();
-                        tickets.documentNumber = fb_reader[5].ToString();
+                        ticket.id = Convert.ToInt32(fb_reader[0]);
+                        ticket.companyName = fb_reader[1].ToString();
+                        ticket.documentType = fb_reader[2].ToString();
+                        ticket.clientCode = fb_reader[3].ToString();
+                        ticket.clientName = fb_reader[4].ToString();
+                        ticket.documentNumber = fb_reader[5].ToString();
                         if (fb_reader[6] != DBNull.Value)
                         {
-                            tickets.installmentNumber = Convert.ToInt32(fb_reader[6]);
+                            ticket.installmentNumber = Convert.ToInt32(fb_reader[6]);
                         }
                         if (fb_reader[7] != DBNull.Value)
                         {
-                            tickets.totalInstallment = Convert.ToInt32(fb_reader[7]);
+                            ticket.totalInstallment = Convert.ToInt32(fb_reader[7]);
                         }
-                        tickets.expirationDate = Convert.ToDateTime(fb_reader[8]);
-                        tickets.emissionDate = Convert.ToDateTime(fb_reader[9]);
-                        tickets.originalValue = Convert.ToDouble(fb_reader[10]);
+                        ticket.expirationDate = Convert.ToDateTime(fb_reader[8]);
+                        ticket.emissionDate = Convert.ToDateTime(fb_reader[9]);
+                        ticket.originalValue = Convert.ToDouble(fb_reader[10]);
                         if (fb_reader[11] != DBNull.Value)
                         {
                             // Interest, fine and grace-period settings come from GPARAMETROS as
                             // raw strings, and the same values are repeated on every row.
-                            tickets.interestFee = fb_reader[11].ToString();
+                            ticket.interestFee = fb_reader[11].ToString();
                         }
                         if (fb_reader[12] != DBNull.Value)
                         {
-                            tickets.fineFee = fb_reader[12].ToString();
+                            ticket.fineFee = fb_reader[12].ToString();
                         }
                         if (fb_reader[13] != DBNull.Value)
                         {
-                            tickets.typeFee = Convert.ToInt32(fb_reader[13]);
+                            ticket.typeFee = Convert.ToInt32(fb_reader[13]);
                         }
                         if (fb_reader[14] != DBNull.Value)
                         {
-                            tickets.phoneNumber = fb_reader[14].ToString();
+                            ticket.phoneNumber = fb_reader[14].ToString();
                         }
                         if (fb_reader[15] != DBNull.Value)
                         {
-                            tickets.email = fb_reader[15].ToString();
+                            ticket.email = fb_reader[15].ToString();
                         }
                         if (fb_reader[16] != DBNull.Value)
                         {
-                            tickets.bolNumber = fb_reader[16].ToString();
+                            ticket.bolNumber = fb_reader[16].ToString();
                         }
                         if (fb_reader[17] != DBNull.Value)
                         {
-                            tickets.bolCodBarras = fb_reader[17].ToString();
+                            ticket.bolCodBarras = fb_reader[17].ToString();
                         }
                         if (fb_reader[18] != DBNull.Value)
                         {
-                            tickets.descFee = fb_reader[18].ToString();
+                            ticket.descFee = fb_reader[18].ToString();
                         }
-                        tickets.companyNameFantasy = fb_reader[19].ToString();
-                        tickets.clientNameFantasy = fb_reader[20].ToString();
+                        ticket.companyNameFantasy = fb_reader[19].ToString();
+                        ticket.clientNameFantasy = fb_reader[20].ToString();
 
                         if (fb_reader[21] != DBNull.Value)
                         {
-                            tickets.carJur = fb_reader[21].ToString();
+                            ticket.carJur = fb_reader[21].ToString();
                         }
                         if (fb_reader[22] != DBNull.Value)
                         {
-                            tickets.carMul = fb_reader[22].ToString();
+                            ticket.carMul = fb_reader[22].ToString();
                         }
 
                         // Historic
                         if (fb_reader[23] != DBNull.Value)
                         {
-                            tickets.hist_sendDate = Convert.ToDateTime(fb_reader[23]);
+                            ticket.hist_sendDate = Convert.ToDateTime(fb_reader[23]);
                         }
 
                         if (fb_reader[24] != DBNull.Value)
                         {
-                            tickets.hist_hasError = (fb_reader[24].ToString() == "T");
+                            ticket.hist_hasError = (fb_reader[24].ToString() == "T");
                         }
 
                         if (fb_reader[25] != DBNull.Value)
                         {
                             // Database rule type 1 maps to enum value 0 and 2 maps to 1; any other
                             // value maps to 2.
-                            tickets.hist_typeRule = (TypeRule)(Convert.ToInt32(fb_reader[25]) == 1 ? 0 : Convert.ToInt32(fb_reader[25]) == 2 ? 1 : 2);
+                            ticket.hist_typeRule = (TypeRule)(Convert.ToInt32(fb_reader[25]) == 1 ? 0 : Convert.ToInt32(fb_reader[25]) == 2 ? 1 : 2);
                         }
 
-                        ticketsColl.Add(tickets);
+                        ticketsColl.Add(ticket);
                     }
 
                     return ticketsColl;
