@@ -46,7 +46,7 @@ namespace ValnoLin.Controller
                     }
 
                     foreach (Client client in FirebirdRepository.fb_GetClientsBirthday(rule.companyCode,
-                        Useful.GetFormatDateBirthdayFirebird(now.Date.AddDays(rule.birthdayBeforeDay)), 3, rule.branchCode, database))
+                        Useful.GetFormatDateBirthdayFirebird(now.Date.AddDays(rule.birthdayBeforeDay)), typeRule, rule.branchCode, database))
                     {
                         Wapp wapp = new Wapp();
                         wapp.SetPhoneNumber(client.phoneNumber, client.name);

@@ -145,9 +145,9 @@ namespace ValnoLin.Repository
                         // Type Rule
                         if (fb_reader[3] != DBNull.Value)
                         {
-                            // Same rule type mapping as elsewhere: 1 becomes 0, 2 becomes 1,
-                            // anything else becomes 2.
-                            rule.typeRule = (TypeRule)(Convert.ToInt32(fb_reader[3]) == 1 ? 0 : Convert.ToInt32(fb_reader[3]) == 2 ? 1 : 2);
+                            // Same rule type mapping as elsewhere: any value other than 1 or 2 is a
+                            // birthday rule.
+                            rule.typeRule = Convert.ToInt32(fb_reader[3]) == 1 ? TypeRule.Billing : Convert.ToInt32(fb_reader[3]) == 2 ? TypeRule.Information : TypeRule.Birthday;
                         }
 
                         // Description
@@ -567,7 +567,7 @@ namespace ValnoLin.Repository
 
                         if (fb_reader[6] != DBNull.Value)
                         {
-                            client.hist_typeRule = (TypeRule)(Convert.ToInt32(fb_reader[6]) == 1 ? 0 : Convert.ToInt32(fb_reader[6]) == 2 ? 1 : 2);
+                            client.hist_typeRule = Convert.ToInt32(fb_reader[6]) == 1 ? TypeRule.Billing : Convert.ToInt32(fb_reader[6]) == 2 ? TypeRule.Information : TypeRule.Birthday;
                         }
 
                         // Branch
@@ -950,9 +950,8 @@ namespace ValnoLin.Repository
 
                         if (fb_reader[25] != DBNull.Value)
                         {
-                            // Database rule type 1 maps to enum value 0 and 2 maps to 1; any other
-                            // value maps to 2.
-                            ticket.hist_typeRule = (TypeRule)(Convert.ToInt32(fb_reader[25]) == 1 ? 0 : Convert.ToInt32(fb_reader[25]) == 2 ? 1 : 2);
+                            // Any database rule type other than 1 or 2 maps to Birthday.
+                            ticket.hist_typeRule = Convert.ToInt32(fb_reader[25]) == 1 ? TypeRule.Billing : Convert.ToInt32(fb_reader[25]) == 2 ? TypeRule.Information : TypeRule.Birthday;
                         }
 
                         ticketsColl.Add(ticket);
