@@ -24,7 +24,7 @@ namespace ValnoLin.Helper
             {
                 // Only the first separator splits, so a value may contain '='; a line without one
                 // is ignored.
-                string[] parts = line.Split(new[] { '=', '\x0001' }, 2);
+                string[] parts = line.Split(new[] { '=' }, 2);
                 if (parts.Length == 2)
                     Environment.SetEnvironmentVariable(parts[0], parts[1]);
             }

@@ -335,9 +335,6 @@ namespace ValnoLin.Model
                         .Replace("-", "")
                         .Replace(".", "")
                         .Replace(" ", "")
-                        .Replace(" ", "")
-                        .Replace(" ", "")
-                        .Replace(" ", "")
                         .Replace("+", "");
 
 

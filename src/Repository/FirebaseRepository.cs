@@ -100,9 +100,6 @@ namespace ValnoLin.Repository
                 .Replace("-", "")
                 .Replace(".", "")
                 .Replace(" ", "")
-                .Replace(" ", "")
-                .Replace(" ", "")
-                .Replace(" ", "")
                 .Replace("+", "");
 
 
