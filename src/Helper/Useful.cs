@@ -22,7 +22,7 @@ namespace ValnoLin.Helper
         public static void WriteStatusOsLog(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("log-statusos" + (database).ToString() + ".txt");
+            string path = Root.GetPath("log-statusos" + database + ".txt");
             using (StreamWriter sw = new StreamWriter(path, true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " - " + message);
@@ -32,7 +32,7 @@ namespace ValnoLin.Helper
         public static void WriteScheduleLog(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("log-schedule" + (database).ToString() + ".txt");
+            string path = Root.GetPath("log-schedule" + database + ".txt");
             using (StreamWriter sw = new StreamWriter(path, true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " - " + message);
@@ -42,7 +42,7 @@ namespace ValnoLin.Helper
         public static void WriteLog(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("log" + (database).ToString() + ".txt");
+            string path = Root.GetPath("log" + database + ".txt");
             using (StreamWriter sw = new StreamWriter(path, true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " - " + message);
@@ -52,7 +52,7 @@ namespace ValnoLin.Helper
         public static void WriteGeneralLog(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("log-general" + (database).ToString() + ".txt");
+            string path = Root.GetPath("log-general" + database + ".txt");
             using (StreamWriter sw = new StreamWriter(path, true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " - " + message);
@@ -62,7 +62,7 @@ namespace ValnoLin.Helper
         public static void WriteResponseError(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("response-error" + (database).ToString() + ".txt");
+            string path = Root.GetPath("response-error" + database + ".txt");
             if (File.Exists(path))
             {
                 File.Delete(path);
@@ -76,7 +76,7 @@ namespace ValnoLin.Helper
         public static void WriteSqlError(string message, int database)
         {
             database += 1;
-            string path = Root.GetPath("sqlerror" + (database).ToString() + ".txt");
+            string path = Root.GetPath("sqlerror" + database + ".txt");
             using (StreamWriter sw = new StreamWriter(path, true))
             {
                 sw.WriteLine(message);
@@ -87,7 +87,7 @@ namespace ValnoLin.Helper
         public static void WriteClientCodeSuccessfully(string clientCode, int database)
         {
             database += 1;
-            string path = Root.GetPath("clientcode" + (database).ToString() + ".txt");
+            string path = Root.GetPath("clientcode" + database + ".txt");
             if (File.Exists(path))
             {
                 string oldDate = File.ReadLines(path).FirstOrDefault();
@@ -116,7 +116,7 @@ namespace ValnoLin.Helper
         {
             database += 1;
             var result = new List<string>();
-            string path = Root.GetPath("clientcode" + (database).ToString() + ".txt");
+            string path = Root.GetPath("clientcode" + database + ".txt");
             if (File.Exists(path))
             {
                 foreach (string line in File.ReadAllLines(path))
@@ -136,7 +136,7 @@ namespace ValnoLin.Helper
         {
             database += 1;
             var result = new List<string>();
-            string path = Root.GetPath("sqlerror" + (database).ToString() + ".txt");
+            string path = Root.GetPath("sqlerror" + database + ".txt");
             if (File.Exists(path))
             {
                 foreach (string line in File.ReadAllLines(path))

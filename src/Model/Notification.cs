@@ -84,7 +84,7 @@ namespace ValnoLin.Model
                             {
                             }
                         }
-                    };
+                    }
 
                 }
                 else
