@@ -21,11 +21,6 @@ namespace ValnoLin.Repository
         }
        
 
-        /// <summary>
-        /// Temporary credential file, new for each call and readable by this user alone; it is
-        /// deleted in both the catch and the finally of AddDataAsync.
-        /// </summary>
-        private string path;
          private static string projectId = "your-firebase-project-id";
         
 
@@ -35,7 +30,10 @@ namespace ValnoLin.Repository
         /// </summary>
         public async Task AddDataAsync(string phoneNumber, string cnpj, Dictionary<string, object> data)
         {
-            path = Path.GetTempFileName();
+            // Temporary credential file, new for each call and readable by this user alone; it is
+            // deleted in both the catch and the finally. A local, so calls on one instance that
+            // overlap each delete their own file.
+            string path = Path.GetTempFileName();
             try
             {
                 // Disposing the reader also disposes the stream, so the credential is read once and
