@@ -12,11 +12,6 @@ namespace ValnoLin.Rest
     /// </summary>
     class FCMPushNotification
     {
-        public FCMPushNotification()
-        {
-
-        }
-
         public async Task<HttpResponseMessage> SendNotificationAsync(string title, string body, string key)
         {
             var content = new StringContent(JsonConvert.SerializeObject(new
